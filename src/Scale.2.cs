@@ -128,6 +128,9 @@ namespace Resto.Front.Api.MassaScalesPlugin
         // A null value yields the name "COM", which fails when opened or constructed.
         var portName = $"COM{portNumber}";
 
+        // Any earlier port is closed before a new one replaces it.
+        SerialPortSafeClose();
+
         try
         {
           // The port is set to 4800 baud, even parity, 8 data bits and one stop bit. Reads time
