@@ -86,7 +86,20 @@ namespace Resto.Front.Api.MassaScalesPlugin.Tests
             Assert.Equal("Scale not started.", Assert.Throws<DeviceException>(() => scale.MeasureWeight()).Message);
             // The pty behind COM11 is no longer held open by this process.
             var pty = new FileInfo("COM11").ResolveLinkTarget(true).FullName;
-            Assert.DoesNotContain(new DirectoryInfo("/proc/self/fd").GetFiles(), fd => fd.ResolveLinkTarget(false)?.FullName == pty);
+            Assert.DoesNotContain(new DirectoryInfo("/proc/self/fd").GetFiles(), fd => LinkTarget(fd) == pty);
+        }
+
+        // Other tests close their descriptors meanwhile, so one listed may be gone.
+        private static string LinkTarget(FileInfo fd)
+        {
+            try
+            {
+                return fd.ResolveLinkTarget(false)?.FullName;
+            }
+            catch (IOException)
+            {
+                return null;
+            }
         }
     }
 }
