@@ -32,8 +32,8 @@ namespace Resto.Front.Api.MassaScalesPlugin
     /// Weight command
     /// </summary>
     private const int GetWeightCommand = 0x4A;//0x4A = 'J' sending 'J' in ASCII to device means get net weight
-    private const int WeigthCommandResponseLength = 5;
-    private const int WeigthTimeout = 5000;
+    private const int WeightCommandResponseLength = 5;
+    private const int WeightTimeout = 5000;
 
     /// <summary>
     /// Human readable description of device status
@@ -311,7 +311,7 @@ namespace Resto.Front.Api.MassaScalesPlugin
 
       MassaResponse response = null;
       var isWeightMeasured = false;
-      // One stopwatch covers all polls, so WeigthTimeout bounds the whole measurement, not each
+      // One stopwatch covers all polls, so WeightTimeout bounds the whole measurement, not each
       // request.
       weightStopwatch.Restart();
 
@@ -339,7 +339,7 @@ namespace Resto.Front.Api.MassaScalesPlugin
         {
           break;
         }
-        else if (weightStopwatch.ElapsedMilliseconds > WeigthTimeout)
+        else if (weightStopwatch.ElapsedMilliseconds > WeightTimeout)
         {
           isWeightMeasured = true;
         }
@@ -397,7 +397,7 @@ namespace Resto.Front.Api.MassaScalesPlugin
     /// </exception>
     private MassaResponse PerformWeight()
     {
-      byte[] weigthResponseBuffer = new byte[WeigthCommandResponseLength];
+      byte[] weightResponseBuffer = new byte[WeightCommandResponseLength];
 
       // Stale bytes from an earlier reply are dropped so the 5-byte frame read next belongs to
       // this request.
@@ -410,7 +410,7 @@ namespace Resto.Front.Api.MassaScalesPlugin
       int readLoops = 13;
 
       // Note: message sometimes takes up to 2 sec to transfer.
-      while (serialPort.BytesToRead != WeigthCommandResponseLength && readLoops > 0)
+      while (serialPort.BytesToRead != WeightCommandResponseLength && readLoops > 0)
       {
         readLoops--;
         Thread.Sleep(150);
@@ -418,8 +418,8 @@ namespace Resto.Front.Api.MassaScalesPlugin
 
       // A short or over-long buffered reply makes this fail as corrupted data. The read itself may
       // also throw TimeoutException after 1000 ms.
-      if (WeigthCommandResponseLength !=
-          serialPort.Read(weigthResponseBuffer, 0, weigthResponseBuffer.Length))
+      if (WeightCommandResponseLength !=
+          serialPort.Read(weightResponseBuffer, 0, weightResponseBuffer.Length))
       {
         throw new DeviceException(PluginResources.ScaleWeightFailed,
                                        PluginResources.ScaleWeightCorruptedData);
@@ -427,9 +427,9 @@ namespace Resto.Front.Api.MassaScalesPlugin
 
       PluginContext.Log.InfoFormat("Response bytes received: {0}.",
           string.Join(", ", Array.ConvertAll(
-            weigthResponseBuffer, b => string.Format("0x{0:X2}", b))));
+            weightResponseBuffer, b => string.Format("0x{0:X2}", b))));
 
-      return new MassaResponse(weigthResponseBuffer);
+      return new MassaResponse(weightResponseBuffer);
     }
   }
 }

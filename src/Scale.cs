@@ -25,8 +25,8 @@ namespace Resto.Front.Api.MassaScalesPlugin
         private readonly Guid deviceId;
         private DeviceSettings settings;
         private const int GetWeightCommand = 0x4A;
-        private const int WeigthCommandResponseLength = 5;
-        private const int WeigthTimeout = 5000;
+        private const int WeightCommandResponseLength = 5;
+        private const int WeightTimeout = 5000;
         private string status;
         private SerialPort serialPort;
         private Stopwatch weightStopwatch;
@@ -290,12 +290,12 @@ namespace Resto.Front.Api.MassaScalesPlugin
             }
 
             MassaResponse result = null;
-            var isTimeot = false;
+            var isTimeout = false;
             weightStopwatch.Restart();
             // Each pass polls once, so at least one reading is always taken; time is checked only
             // after a poll, and one poll can wait about two seconds for bytes plus the one-second
             // read timeout, so the loop may run past 5000 ms.
-            while (!isTimeot)
+            while (!isTimeout)
             {
                 try
                 {
@@ -321,10 +321,9 @@ namespace Resto.Front.Api.MassaScalesPlugin
                     break;
                 }
 
-                var elapsedMiliseconds = weightStopwatch.ElapsedMilliseconds;
-                if (elapsedMiliseconds > WeigthTimeout)
+                if (weightStopwatch.ElapsedMilliseconds > WeightTimeout)
                 {
-                    isTimeot = true;
+                    isTimeout = true;
                 }
             }
 
@@ -344,7 +343,7 @@ namespace Resto.Front.Api.MassaScalesPlugin
 
         private MassaResponse PerformWeight()
         {
-            var buffer = new byte[WeigthCommandResponseLength];
+            var buffer = new byte[WeightCommandResponseLength];
 
             // Stale bytes are dropped first so the reply read below belongs to this command.
             serialPort.DiscardInBuffer();
@@ -354,7 +353,7 @@ namespace Resto.Front.Api.MassaScalesPlugin
             // Waits up to 13 × 150 ms = 1950 ms for exactly five bytes; if the count never
             // matches, the loop runs out and the read still proceeds.
             var retryCounter = 13;
-            while (serialPort.BytesToRead != 5 && retryCounter > 0)
+            while (serialPort.BytesToRead != WeightCommandResponseLength && retryCounter > 0)
             {
                 retryCounter--;
                 Thread.Sleep(150);
@@ -362,7 +361,7 @@ namespace Resto.Front.Api.MassaScalesPlugin
 
             // Read returns what is available up to five bytes, or throws TimeoutException after
             // 1000 ms with none; fewer than five is reported as corrupted data.
-            if (WeigthCommandResponseLength != serialPort.Read(buffer, 0, buffer.Length))
+            if (WeightCommandResponseLength != serialPort.Read(buffer, 0, buffer.Length))
             {
                 throw new DeviceException(PluginResources.ScaleWeightFailed, PluginResources.ScaleWeightCorruptedData);
             }
