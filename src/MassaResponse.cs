@@ -28,36 +28,36 @@ namespace Resto.Front.Api.MassaScalesPlugin
                 throw new ArgumentException("Bytes length should equals 5", nameof(bytes));
             }
 
-            this.IsWeightCompleted = (bytes[0] & 128) != 0;
-            this.IsZeroActive = (bytes[0] & 64) != 0;
-            this.IsNetActive = (bytes[0] & 32) != 0;
+            IsWeightCompleted = (bytes[0] & 128) != 0;
+            IsZeroActive = (bytes[0] & 64) != 0;
+            IsNetActive = (bytes[0] & 32) != 0;
 
             // Code 0 and any unlisted code give a step of 1.0, code 1 gives 0.1, code 4 gives 10.0
             // and code 5 gives 100.0.
             switch (bytes[1])
             {
                 case 0:
-                    this.WeightDiscretness = new decimal(10, 0, 0, false, 1);
+                    WeightDiscretness = 1.0m;
                     break;
                 case 1:
-                    this.WeightDiscretness = new decimal(1, 0, 0, false, 1);
+                    WeightDiscretness = 0.1m;
                     break;
                 case 4:
-                    this.WeightDiscretness = new decimal(100, 0, 0, false, 1);
+                    WeightDiscretness = 10.0m;
                     break;
                 case 5:
-                    this.WeightDiscretness = new decimal(1000, 0, 0, false, 1);
+                    WeightDiscretness = 100.0m;
                     break;
                 default:
-                    this.WeightDiscretness = new decimal(10, 0, 0, false, 1);
+                    WeightDiscretness = 1.0m;
                     break;
             }
 
             // The sign bit is cleared in the caller's array before the magnitude is built, so it
             // never adds 0x800000; IsNegative must be set first because CalculateWeight reads it.
-            if ((byte)(bytes[4] & 128) != 0)
+            if ((bytes[4] & 128) != 0)
             {
-                this.IsNegative = true;
+                IsNegative = true;
                 bytes[4] = (byte)(bytes[4] & 127);
             }
 
@@ -73,7 +73,7 @@ namespace Resto.Front.Api.MassaScalesPlugin
 
             // Raw value times step, divided by 1000.0: bytes 0x10, 0x27, 0x00 with step 1.0 give
             // 10000 * 1.0 / 1000.0 = 10.
-            var result = (decimal)((weightBytes[2] << 16) + (weightBytes[1] << 8) + weightBytes[0]) * this.WeightDiscretness / new decimal(10000, 0, 0, false, 1);
+            var result = ((weightBytes[2] << 16) + (weightBytes[1] << 8) + weightBytes[0]) * WeightDiscretness / 1000.0m;
 
             return IsNegative ? -result : result;
         }
